@@ -10,7 +10,7 @@ namespace TowerDevil
     /// Cannon through Frost must stay adjacent for Piece.Tower.
     /// </summary>
     public enum Kind { Stone, Timber, Crystal, Ice, Gold, Cannon, Ballista, Arrow, Frost, Chest }
-    public enum Phase { Plan, Assault, RestChoice, Rest, Over, Closed }
+    public enum Phase { Arrange, Assault, RestChoice, Rest, Over, Closed }
 
     /// <summary>The game's tuning data: chest prices, upgrade costs, weapon stats and wave scaling.</summary>
     public static class Rules

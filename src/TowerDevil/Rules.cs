@@ -57,7 +57,7 @@ namespace TowerDevil
     /// </summary>
     public int MaxPlates => 5 + (Profile.gateLevel - 1) * 2;
     public int Available => Profile.coins + Unbanked;
-    public bool CanArrange => Phase == Phase.RestChoice || Phase == Phase.Rest;
+    public bool CanArrange => Phase == Phase.Arrange || Phase == Phase.Rest;
     public bool CanWatchRepairAd =>
       (CanArrange || Phase == Phase.Assault) && Plates > 0 && Plates < MaxPlates
       && !UsedRepairAd;
@@ -96,10 +96,10 @@ namespace TowerDevil
 
     private Piece Material()
     {
-      // The roll is over 95 values: Coin 24, Gem 24, Key 19, Potion 19, Gold 9.
+      // The roll is over 95 values: Stone 24, Timber 24, Crystal 19, Ice 19, Gold 9.
       int roll = random.Next(95);
-      Kind kind = roll < 24 ? Kind.Coin : roll < 48 ? Kind.Gem
-        : roll < 67 ? Kind.Key : roll < 86 ? Kind.Potion : Kind.Gold;
+      Kind kind = roll < 24 ? Kind.Stone : roll < 48 ? Kind.Timber
+        : roll < 67 ? Kind.Crystal : roll < 86 ? Kind.Ice : Kind.Gold;
       return new Piece(kind, 1);
     }
 
@@ -172,7 +172,7 @@ namespace TowerDevil
           Piece source = Board[keep.y, keep.x];
           Piece result = source.Kind == Kind.Gold ? new Piece(Kind.Chest, 1)
             : source.Kind == Kind.Chest || source.Tower ? new Piece(source.Kind, source.Tier + 1)
-            : new Piece(source.Kind + (Kind.Cannon - Kind.Coin), 1);
+            : new Piece(source.Kind + (Kind.Cannon - Kind.Stone), 1);
           upgrades[keep] = result;
           if (targets != null)
             foreach (var cell in group)
@@ -207,6 +207,22 @@ namespace TowerDevil
           if (Board[row, column] != null) Board[destination--, column] = Board[row, column];
         while (destination >= 0) Board[destination--, column] = refill ? Material() : null;
       }
+    }
+
+    // Swaps two neighbouring pieces for one move (free on a rest night). A swap that makes no line
+    // still stands.
+    public bool Swap(int r, int c, int nr, int nc)
+    {
+      if (!CanArrange || !Inside(r, c) || !Inside(nr, nc)
+        || Math.Abs(r - nr) + Math.Abs(c - nc) != 1 || Board[r, c] == null || Board[nr, nc] == null
+        || (Phase != Phase.Rest && Moves <= 0)) return false;
+      if (Phase != Phase.Rest) Moves--;
+      Piece moved = Board[r, c];
+      Board[r, c] = Board[nr, nc];
+      Board[nr, nc] = moved;
+      Frame("swap");
+      Resolve(new Vector2Int(nc, nr));
+      return true;
     }
 
     public bool OpenChest(int r, int c)
@@ -385,7 +401,7 @@ namespace TowerDevil
       if (ad) UsedAdRevive = true;
       else UsedCoinRevive = true;
       Plates = MaxPlates;
-      // Restarts the same day in RestChoice. Shards are not paid again because the day is not past
+      // Restarts the same day in Arrange. Shards are not paid again because the day is not past
       // lastPaidDay.
       StartNight(Day, false);
       return true;
@@ -424,7 +440,7 @@ namespace TowerDevil
     internal void StartNight(int day, bool rest)
     {
       Day = day;
-      Phase = rest ? Phase.Rest : Phase.RestChoice;
+      Phase = rest ? Phase.Rest : Phase.Arrange;
       Moves = 5 + Profile.workshop[0];
       Enemies.Clear();
       arrivals.Clear();
@@ -619,7 +635,7 @@ namespace TowerDevil
       if (tower.Kind == Kind.Cannon || tower.Kind == Kind.Ballista)
       {
         // Cannons sweep their row and ballistae their lane, one way only:
-        // toward the closest foe, or on alternating sides if one stands on the tower.
+        // toward the closest foe, or on alternating sides if all stand on the tower.
         bool horizontal = tower.Kind == Kind.Cannon;
         float direction = 0f;
         float closest = float.MaxValue;
@@ -634,9 +650,9 @@ namespace TowerDevil
             closest = reach;
           }
         }
-        // With a foe standing exactly on the tower, a cannon alternates sides using Reversed, and
-        // a ballista sweeps toward +1.
-        if (direction == 0f) direction = horizontal ? (tower.Reversed ? 1f : -1f) : 1f;
+        // With every target standing exactly on the tower, a cannon alternates sides using
+        // Reversed, and a ballista sweeps toward +1.
+        if (direction == 0f) direction = horizontal ? (tower.Reversed ? -1f : 1f) : 1f;
         tower.Reversed = direction > 0f;
         float farthest = 0f;
         foreach (Foe foe in targets)
