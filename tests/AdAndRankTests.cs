@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using TowerDevil.Example;
 using UnityEngine;
@@ -8,61 +7,32 @@ using Xunit;
 namespace TowerDevil.Tests
 {
     /// <summary>Rewarded ads, rankings and the platform signal, through the game as the example drives it.</summary>
-    public class AdAndRankTests : IDisposable
+    public class AdAndRankTests : GameTest
     {
-        private readonly string prefs = Path.Combine(Path.GetTempPath(), "towerdevil-" + Guid.NewGuid() + ".json");
-        private readonly string[] names = { "PLAYERPREFS_PATH", "GAMECENTER_PLAYER_ID", "GAMECENTER_PLAYER_NAME" };
-        private readonly string[] saved;
-        private Host host;
-
-        public AdAndRankTests()
+        /// <summary>A first-time player's battle, the guide skipped.</summary>
+        private Run FirstBattle()
         {
-            saved = Array.ConvertAll(names, Environment.GetEnvironmentVariable);
-            Environment.SetEnvironmentVariable("PLAYERPREFS_PATH", prefs);
-            Environment.SetEnvironmentVariable("GAMECENTER_PLAYER_ID", null);
-            Environment.SetEnvironmentVariable("GAMECENTER_PLAYER_NAME", null);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Reset();
-            for (int i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable(names[i], saved[i]);
-            File.Delete(prefs);
-        }
-
-        private string Run(params string[] commands)
-        {
-            host ??= new Host();
-            string printed = "";
-            foreach (string command in commands) printed += host.Run(command);
-            return printed;
-        }
-
-        private string Saved => PlayerPrefs.GetString("TowerDevil.iOS.profile.v1");
-
-        private Run Battle()
-        {
-            Run("tap PLAY", "tap DEFEND THE GATE", "wait 0.5", "tap SKIP");
-            return host.Game.CurrentRun;
+            Do("tap PLAY", "tap DEFEND THE GATE", "wait 0.5", "tap SKIP");
+            return Run;
         }
 
         [Fact]
         public void CoinStoreAdGivesCoinsOnceEverySixHours()
         {
-            Run("wait 0.2", "tap PLAY", "tap Gold wallet", "tap WATCH AD  ·  +120 COINS");
-            Assert.Contains("REWARDED VIDEO", Run("show"));
+            Do("wait 0.2", "tap PLAY", "tap Gold wallet", "tap WATCH AD  ·  +120 COINS");
+            Assert.Contains("REWARDED VIDEO", Show());
 
-            string store = Run("wait 0.5", "show");
+            string store = Do("wait 0.5", "show");
 
             Assert.Contains("+120   Rewarded ad", store);
             Assert.Contains("[AVAILABLE IN 06:00] at 375 682 disabled", store);
-            Assert.Contains("\"coins\":440", Saved);
+            Assert.Equal(440, Saved().coins);
         }
 
         [Fact]
         public void AdBeforeOneIsLoadedShowsANoticeAndStartsALoad()
         {
-            Run();
+            Launch();
             // The first load is still under way: these taps land before the next frame.
             foreach (Vector2 point in new[] { new Vector2(375, 321), new Vector2(564, 1245), new Vector2(375, 682) })
             {
@@ -70,67 +40,67 @@ namespace TowerDevil.Tests
                 EngineHost.PointerUp(point);
             }
 
-            Assert.Contains("AD UNAVAILABLE · TRY AGAIN SHORTLY", Run("show"));
-            Run("wait 0.5", "tap WATCH AD  ·  +120 COINS", "wait 0.5");
-            Assert.Contains("+120   Rewarded ad", Run("show"));
+            Assert.Contains("AD UNAVAILABLE · TRY AGAIN SHORTLY", Show());
+            Do("wait 0.5", "tap WATCH AD  ·  +120 COINS", "wait 0.5");
+            Assert.Contains("+120   Rewarded ad", Show());
         }
 
         [Fact]
         public void WorkshopAdGivesOneToThreeShards()
         {
-            Run("wait 0.2", "tap PLAY", "tap WORKSHOP", "tap Shard reward", "wait 0.5");
+            Do("wait 0.2", "tap PLAY", "tap WORKSHOP", "tap Shard reward", "wait 0.5");
 
-            Assert.Matches("\"shards\":[123],", Saved);
-            Assert.Contains("AVAILABLE IN 06:00", Run("show"));
+            Assert.InRange(Saved().shards, 1, 3);
+            Assert.Contains("AVAILABLE IN 06:00", Show());
         }
 
         [Fact]
         public void SealIsMendedByAdOncePerRun()
         {
-            Run battle = Battle();
+            Run battle = FirstBattle();
             battle.Plates = 2;
-            Run("tap Seal details", "tap MEND +2   ·   WATCH AD", "wait 0.5");
+            Do("tap Seal details", "tap MEND +2   ·   WATCH AD", "wait 0.5");
 
             Assert.Equal(4, battle.Plates);
-            Assert.Matches(@"\[MEND \+2   ·   WATCH AD\] at \d+ \d+ disabled", Run("show"));
-            Assert.DoesNotContain("Watch ad to mend seal", Run("tap CLOSE", "show"));
+            Assert.Matches(@"\[MEND \+2   ·   WATCH AD\] at \d+ \d+ disabled", Show());
+            Assert.DoesNotContain("Watch ad to mend seal", Do("tap CLOSE", "show"));
         }
 
         [Fact]
         public void MerchantAdPlacesOneRandomTowerPerRun()
         {
-            Run battle = Battle();
-            Run("wait 0.5", "tap SHOP", "tap RANDOM TOWER  ·  WATCH AD", "wait 0.5");
+            Run battle = FirstBattle();
+            Do("wait 0.5", "tap SHOP", "tap RANDOM TOWER  ·  WATCH AD", "wait 0.5");
 
             Assert.Equal(1, battle.Board.Cast<Piece>().Count(piece => piece.Tower));
-            Assert.Matches(@"\[TOWER CLAIMED\] at \d+ \d+ disabled", Run("tap SHOP", "show"));
+            Assert.Matches(@"\[TOWER CLAIMED\] at \d+ \d+ disabled", Do("tap SHOP", "show"));
         }
 
         [Fact]
         public void MerchantAdWithNoRoomSaysSo()
         {
-            Run battle = Battle();
+            Run battle = FirstBattle();
             for (int r = 1; r < TowerDevil.Run.Size; r++)
                 for (int c = 0; c < TowerDevil.Run.Size; c++) battle.Board[r, c] = new Piece(Kind.Chest);
-            Run("wait 0.5", "tap SHOP", "tap RANDOM TOWER  ·  WATCH AD", "wait 0.3");
+            Do("wait 0.5", "tap SHOP", "tap RANDOM TOWER  ·  WATCH AD", "wait 0.3");
 
-            Assert.Contains("NO SPACE FOR A TOWER", Run("show"));
+            Assert.Contains("NO SPACE FOR A TOWER", Show());
         }
 
         [Fact]
         public void AdReviveRestoresTheSealOncePerRun()
         {
-            Run battle = Battle();
+            Run battle = FirstBattle();
             battle.Plates = 1;
-            Run("tap Primary", "wait 12");
-            Assert.Contains("GATE BROKEN", Run("show"));
+            Do("tap Primary", "wait 12");
+            Assert.Contains("GATE BROKEN", Show());
 
-            Run("tap REVIVE  ·  WATCH AD", "wait 0.5");
+            Do("tap REVIVE  ·  WATCH AD", "wait 0.5");
 
             Assert.Equal(Phase.Arrange, battle.Phase);
             Assert.Equal(5, battle.Plates);
             battle.Plates = 1;
-            Assert.Matches(@"\[AD REVIVE USED\] at \d+ \d+ disabled", Run("tap Primary", "wait 12", "show"));
+            Assert.Matches(@"\[AD REVIVE USED\] at \d+ \d+ disabled", Do("tap Primary", "wait 12", "show"));
         }
 
         [Fact]
@@ -138,13 +108,13 @@ namespace TowerDevil.Tests
         {
             Environment.SetEnvironmentVariable("GAMECENTER_PLAYER_ID", "G:alice");
             Environment.SetEnvironmentVariable("GAMECENTER_PLAYER_NAME", "Alice");
-            Run battle = Battle();
+            Run battle = FirstBattle();
             battle.Score = 90;
-            Run("tap Pause battle", "tap END RUN", "tap END RUN & BANK", "wait 0.1");
-            Assert.Contains("  Alice\n[Open profile]", Run("show").Replace("\r", ""));
+            Do("tap Pause battle", "tap END RUN", "tap END RUN & BANK", "wait 0.1");
+            Assert.Contains("  Alice\n[Open profile]", Show().Replace("\r", ""));
 
-            string byNight = Run("tap RANK", "wait 0.1", "show");
-            string byScore = Run("tap SHOW BY SCORE", "wait 0.1", "show");
+            string byNight = Do("tap RANK", "wait 0.1", "show");
+            string byScore = Do("tap SHOW BY SCORE", "wait 0.1", "show");
 
             Assert.Contains("  Alice (you)\n  Night 1\n", byNight.Replace("\r", ""));
             Assert.Contains("  Alice (you)\n  90\n", byScore.Replace("\r", ""));
@@ -153,11 +123,11 @@ namespace TowerDevil.Tests
         [Fact]
         public void RankingsWithNobodySignedInOfferRetry()
         {
-            string error = Run("tap PLAY", "tap RANK", "wait 0.1", "show");
+            string error = Do("tap PLAY", "tap RANK", "wait 0.1", "show");
             Assert.Contains("Sign in to Game Center to see the rankings.", error);
 
             Environment.SetEnvironmentVariable("GAMECENTER_PLAYER_ID", "G:retry");
-            string retried = Run("tap RETRY", "wait 0.1", "show");
+            string retried = Do("tap RETRY", "wait 0.1", "show");
 
             Assert.DoesNotContain("Sign in to Game Center", retried);
             Assert.DoesNotContain("[RETRY]", retried);
@@ -166,26 +136,26 @@ namespace TowerDevil.Tests
         [Fact]
         public void OnlyTheFirstSignedInPlayerInheritsTheLocalStanding()
         {
-            Run battle = Battle();
+            Run battle = FirstBattle();
             battle.Score = 70;
-            Run("tap Pause battle", "tap END RUN", "tap END RUN & BANK");
+            Do("tap Pause battle", "tap END RUN", "tap END RUN & BANK");
 
             Environment.SetEnvironmentVariable("GAMECENTER_PLAYER_ID", "G:first");
-            Run("focus on", "wait 0.1");
+            Do("focus on", "wait 0.1");
             Environment.SetEnvironmentVariable("GAMECENTER_PLAYER_ID", "G:second");
-            Run("focus on", "wait 0.1");
+            Do("focus on", "wait 0.1");
 
-            Assert.Contains("{\"playerID\":\"G:first\",\"bestNight\":1,\"totalScore\":70}", Saved.Replace("\\", ""));
-            Assert.Contains("{\"playerID\":\"G:second\",\"bestNight\":0,\"totalScore\":0}", Saved.Replace("\\", ""));
+            Assert.Contains(Saved().gameCenterStandings, s => s.playerID == "G:first" && s.bestNight == 1 && s.totalScore == 70);
+            Assert.Contains(Saved().gameCenterStandings, s => s.playerID == "G:second" && s.bestNight == 0 && s.totalScore == 0);
         }
 
         [Fact]
         public void PlatformOpeningTurnsTheMusicSwitchOff()
         {
-            Run("tap PLAY", "tap Game menu", "platform");
+            Do("tap PLAY", "tap Game menu", "platform");
 
-            Assert.Contains("MUSIC\n  OFF", Run("show").Replace("\r", ""));
-            Assert.Contains("\"music\":false", Saved);
+            Assert.Contains("MUSIC\n  OFF", Show().Replace("\r", ""));
+            Assert.False(Saved().music);
         }
 
         [Fact]
@@ -196,7 +166,7 @@ namespace TowerDevil.Tests
             AppRuntimesEvents.PlatformOpened();
             new GameObject("TowerDevil").AddComponent<TowerGame>();
 
-            Assert.Contains("\"music\":false", Saved);
+            Assert.False(Saved().music);
         }
     }
 }
