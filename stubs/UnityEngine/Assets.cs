@@ -228,7 +228,7 @@ namespace UnityEngine
         private sealed class FieldsOnly : DefaultContractResolver
         {
             protected override List<System.Reflection.MemberInfo> GetSerializableMembers(Type objectType) =>
-                base.GetSerializableMembers(objectType).FindAll(m => m is System.Reflection.FieldInfo field && field.IsPublic && !field.IsNotSerialized);
+                base.GetSerializableMembers(objectType).FindAll(m => m is System.Reflection.FieldInfo field && field.IsPublic && !field.IsDefined(typeof(NonSerializedAttribute), false));
         }
 
         private static readonly JsonSerializerSettings settings = new JsonSerializerSettings

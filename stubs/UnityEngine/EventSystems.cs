@@ -14,7 +14,6 @@ namespace UnityEngine.EventSystems
 
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
     public class PointerEventData

@@ -99,10 +99,9 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        private float alpha = 1f;
+        internal float alpha = 1f;
 
         public void SetAlpha(float value) => alpha = value;
-        public float GetAlpha() => alpha;
     }
 
     public interface ICanvasRaycastFilter

@@ -8,7 +8,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float time => (float)timeAsDouble;
         public static double timeAsDouble { get; internal set; }
         /// <summary>The host's clock: the sum of its frame steps.</summary>
         public static double realtimeSinceStartupAsDouble => timeAsDouble;
@@ -59,6 +58,5 @@ namespace UnityEngine
 
         /// <summary>An int from min up to but not including max.</summary>
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive > minInclusive ? generator.Next(minInclusive, maxExclusive) : minInclusive;
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)generator.NextDouble() * (maxInclusive - minInclusive);
     }
 }

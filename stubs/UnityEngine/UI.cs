@@ -14,7 +14,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         /// <summary>Calls the listeners in the order they were added.</summary>
         public void Invoke()
@@ -32,7 +31,6 @@ namespace UnityEngine.UI
         private readonly List<int> indices = new List<int>();
 
         public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
 
         public void Clear() { positions.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => positions.Add(position);
@@ -51,21 +49,12 @@ namespace UnityEngine.UI
         public CanvasRenderer canvasRenderer => gameObject.GetComponent<CanvasRenderer>();
         public virtual Texture mainTexture => null;
 
-        /// <summary>The vertex and index counts of the last rebuild.</summary>
-        internal int builtVertices, builtIndices;
-
         public virtual void SetVerticesDirty() => EngineHost.dirty.Add(this);
         public virtual void SetMaterialDirty() => EngineHost.dirty.Add(this);
 
         internal override void EngineEnable() => SetVerticesDirty();
 
-        internal void Rebuild()
-        {
-            var helper = new VertexHelper();
-            OnPopulateMesh(helper);
-            builtVertices = helper.currentVertCount;
-            builtIndices = helper.currentIndexCount;
-        }
+        internal void Rebuild() => OnPopulateMesh(new VertexHelper());
 
         /// <summary>By default a quad over the rect.</summary>
         protected virtual void OnPopulateMesh(VertexHelper vh)
