@@ -112,6 +112,16 @@ namespace TowerDevil.Tests
             }
         }
 
+        /// <summary>Wins the boss night 10 with an armed board and waits for the rest choice.</summary>
+        protected void BossSlain()
+        {
+            Battle();
+            Arm();
+            Run.Day = 10;
+            Do("tap Primary");
+            WaitUntil(() => Show().Contains("[TAKE REST NIGHT]"));
+        }
+
         /// <summary>
         /// The screen centre of a board cell. On the 750 x 1334 design page the board's top edge sits 844 up and row r
         /// is 107 + 1.8 r wide and 91 + 1.4 r deep; the page is scaled to fit and centred on the screen. Holds while the
@@ -304,11 +314,7 @@ namespace TowerDevil.Tests
         [Fact]
         public void G12_GateSealIsMendedAndUpgradedOnARestNight()
         {
-            Battle();
-            Arm();
-            Run.Day = 10;
-            Do("tap Primary");
-            WaitUntil(() => Show().Contains("[TAKE REST NIGHT]"));
+            BossSlain();
             Do("tap TAKE REST NIGHT");
             Run.Plates = 2;
             Run.Unbanked = 1000;
@@ -490,11 +496,7 @@ namespace TowerDevil.Tests
         [Fact]
         public void EscapeLeavesTheRestChoiceOpenAndBacksOutOfNestedSheets()
         {
-            Battle();
-            Arm();
-            Run.Day = 10;
-            Do("tap Primary");
-            WaitUntil(() => Show().Contains("[TAKE REST NIGHT]"));
+            BossSlain();
 
             Do("key escape", "tap Pause battle");
 
