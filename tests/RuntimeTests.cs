@@ -67,9 +67,9 @@ namespace TowerDevil.Tests
             return text;
         }
 
-        // FB.IsInitialized stays true for the rest of the process, so the walk from a failed init to a working one
-        // runs once, in whichever Facebook test comes first, and R1 checks what it saw.
-        private sealed record InitWalk(string FailLog, bool InitializedAfterFail, string SuccessLog);
+        // FB.IsInitialized stays true for the rest of the process, so the walk from a failed init, through the tracking
+        // prompt answered 3, to a working init runs once, in whichever Facebook test comes first; R1 and R3 check it.
+        private sealed record InitWalk(string FailLog, bool InitializedAfterFail, int SavedAtt, string SuccessLog);
 
         private static readonly Lazy<InitWalk> initWalk = new Lazy<InitWalk>(WalkInit);
 
@@ -93,12 +93,18 @@ namespace TowerDevil.Tests
 
                 phase.GetStringBuilder().Clear();
                 var att = PlayerPrefs.GetInt(AttKey, 0);
-                PlayerPrefs.SetInt(AttKey, 3);
+                PlayerPrefs.SetInt(AttKey, -1);
+                using (new Env("ATT_TRACKING_STATUS", "3"))
+                {
+                    FBHandler.RequestAtt();
+                    Pump(() => PlayerPrefs.GetInt(AttKey, -1) != -1);
+                }
+                var savedAtt = PlayerPrefs.GetInt(AttKey, -1);
                 FBHandler.LogEvent("purchased", "{\"value\":4.99,\"currency\":\"USD\"}");
                 FBHandler.Init(" 1234 ", " token ");
                 Pump(() => FB.IsInitialized);
                 PlayerPrefs.SetInt(AttKey, att);
-                return new InitWalk(failLog, initializedAfterFail, phase.ToString());
+                return new InitWalk(failLog, initializedAfterFail, savedAtt, phase.ToString());
             }
             finally
             {
@@ -115,10 +121,9 @@ namespace TowerDevil.Tests
             Assert.Contains("pending WebView events were discarded", walk.FailLog);
             Assert.DoesNotContain("fb_mobile_add_to_cart", walk.FailLog);
 
-            // The saved ATT answer (3, authorized) switches tracking on; the event queued before init goes out once.
+            // The trimmed credentials reach the native bridge, then FB.Init; the event queued before init goes out once.
+            Assert.Contains("Facebook credentials set for app id 1234 with a client token.", walk.SuccessLog);
             Assert.Contains("Facebook initialized with app id 1234 ", walk.SuccessLog);
-            Assert.Contains("advertiser tracking enabled", walk.SuccessLog);
-            Assert.Contains("advertiser id collection enabled", walk.SuccessLog);
             Assert.Contains("Facebook app activated", walk.SuccessLog);
             Assert.Equal(2, walk.SuccessLog.Split("fb_mobile_purchase").Length);
             Assert.Contains("Facebook event fb_mobile_purchase value 4.99 currency USD", walk.SuccessLog);
@@ -154,15 +159,25 @@ namespace TowerDevil.Tests
         }
 
         [Fact]
-        public void R3_RequestAttSavesTrackingStatus()
+        public void R3_RequestAttSavesThePromptsAnswer_WhichSwitchesTrackingOnAtInit()
         {
+            // Answered 3 (authorized): saved, and the following Init turns advertiser tracking and id collection on.
+            var walk = initWalk.Value;
+            Assert.Equal(3, walk.SavedAtt);
+            Assert.Contains("advertiser tracking enabled", walk.SuccessLog);
+            Assert.Contains("advertiser id collection enabled", walk.SuccessLog);
+
+            // Unanswered: 0, not determined.
             var before = PlayerPrefs.GetInt(AttKey, 0);
-            PlayerPrefs.SetInt(AttKey, 3);
+            PlayerPrefs.SetInt(AttKey, -1);
             try
             {
-                // Off the device no prompt is shown and the status is 0, not determined.
-                FBHandler.RequestAtt();
-                Pump(() => PlayerPrefs.GetInt(AttKey, -1) == 0);
+                using (new Env("ATT_TRACKING_STATUS", null))
+                {
+                    FBHandler.RequestAtt();
+                    Pump(() => PlayerPrefs.GetInt(AttKey, -1) != -1);
+                }
+                Assert.Equal(0, PlayerPrefs.GetInt(AttKey, -1));
             }
             finally
             {
