@@ -79,6 +79,7 @@ namespace TowerDevil.Tests
             Assert.Equal(1, run.Board[5, 2].Tier);
             Assert.False(run.Board[5, 1].Tower);
             Assert.Equal(1, run.Forged);
+            Assert.Equal(100, run.Score);
         }
 
         [Fact]

@@ -182,7 +182,7 @@ namespace TowerDevil
           if (Phase != Phase.Rest) Moves += extra;
           // A line of five plain pieces scores 40 + 60 + 50 = 150 and, outside Rest, refunds 2
           // moves. A tower merge always scores 70.
-          Score += 40 + (result.Tower ? 30 : 60 + 25 * extra);
+          Score += 40 + (source.Tower ? 30 : 60 + 25 * extra);
           if (result.Tower) Forged++;
         }
         // Sent before cells are nulled, so the view still sees the pieces that are about to merge.
@@ -244,6 +244,7 @@ namespace TowerDevil
       Board[r, c] = null;
       Credit(250);
       Gravity(Phase != Phase.Rest); Frame("fall");
+      Resolve(null);
       return true;
     }
 
