@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using Unity.Advertisement.IosSupport;
 using Facebook.Unity;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 
@@ -136,7 +137,15 @@ public class FBHandler
 
     private static void OnLogEvent(string eventName, string data)
     {
-        var dataDictionary = JToken.Parse(data) as JObject;
+        JObject dataDictionary;
+        try
+        {
+            dataDictionary = JToken.Parse(data ?? string.Empty) as JObject;
+        }
+        catch (JsonReaderException)
+        {
+            return;
+        }
         if (dataDictionary == null) return;
 
         var valueToSum = 0f;

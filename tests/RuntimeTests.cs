@@ -100,6 +100,7 @@ namespace TowerDevil.Tests
                     Pump(() => PlayerPrefs.GetInt(AttKey, -1) != -1);
                 }
                 var savedAtt = PlayerPrefs.GetInt(AttKey, -1);
+                FBHandler.LogEvent("addtowishlist", "{\"value\":");
                 FBHandler.LogEvent("purchased", "{\"value\":4.99,\"currency\":\"USD\"}");
                 FBHandler.Init(" 1234 ", " token ");
                 Pump(() => FB.IsInitialized);
@@ -121,12 +122,14 @@ namespace TowerDevil.Tests
             Assert.Contains("pending WebView events were discarded", walk.FailLog);
             Assert.DoesNotContain("fb_mobile_add_to_cart", walk.FailLog);
 
-            // The trimmed credentials reach the native bridge, then FB.Init; the event queued before init goes out once.
+            // The trimmed credentials reach the native bridge, then FB.Init; the event queued before init goes out once,
+            // though a malformed one queued ahead of it is dropped.
             Assert.Contains("Facebook credentials set for app id 1234 with a client token.", walk.SuccessLog);
             Assert.Contains("Facebook initialized with app id 1234 ", walk.SuccessLog);
             Assert.Contains("Facebook app activated", walk.SuccessLog);
             Assert.Equal(2, walk.SuccessLog.Split("fb_mobile_purchase").Length);
             Assert.Contains("Facebook event fb_mobile_purchase value 4.99 currency USD", walk.SuccessLog);
+            Assert.DoesNotContain("fb_mobile_add_to_wishlist", walk.SuccessLog);
             Assert.DoesNotContain("fb_mobile_add_to_cart", walk.SuccessLog);
         }
 
@@ -153,6 +156,8 @@ namespace TowerDevil.Tests
 
             FBHandler.LogEvent("", "{\"value\":1}");
             FBHandler.LogEvent("   ", "{\"value\":1}");
+            FBHandler.LogEvent("opened", null);
+            FBHandler.LogEvent("opened", "not json");
             var ignored = TakeLog();
             Assert.Contains("Ignored FB event with an empty event name.", ignored);
             Assert.DoesNotContain("Facebook event", ignored);
