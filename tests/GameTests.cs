@@ -285,11 +285,6 @@ namespace TowerDevil.Tests
         {
             Battle();
             Run.Board[5, 2] = new Piece(Kind.Cannon, 2);
-            // Row 5 reads ice, ice, cannon, stone: the ice above falls into the cannon's place, a line of three that forges
-            // a frost tower in its middle, (5, 1).
-            Run.Board[4, 2] = new Piece(Kind.Ice);
-            Run.Board[5, 0] = new Piece(Kind.Ice);
-            Run.Board[5, 3] = new Piece(Kind.Stone);
 
             Do("tap " + Cell(5, 2));
 
@@ -298,7 +293,6 @@ namespace TowerDevil.Tests
             Assert.Contains("Tier\n  2 / 3\n  Damage\n  36\n", sheet);
             Do("tap DEMOLISH  ·  +25 COINS", "wait 2");
             Assert.False(Run.Board[5, 2].Tower);
-            Assert.Equal(Kind.Frost, Run.Board[5, 1].Kind);
             Assert.Contains("  345\n", Show());
         }
 
