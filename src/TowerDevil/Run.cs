@@ -477,7 +477,7 @@ namespace TowerDevil
           if (day >= 5 && roll > 0.93) breed = Breed.Armor;
           else if (day >= 2 && roll > 0.78) breed = Breed.Brute;
           else if (day >= 3 && roll > 0.6) breed = Breed.Succubus;
-          lane = random.Next(6);
+          lane = random.Next(Size);
         }
         arrivals.Enqueue(new Foe(breed, lane, 9.6f, Rules.HealthScale(day)));
       }

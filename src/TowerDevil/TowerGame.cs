@@ -459,7 +459,7 @@ namespace TowerDevil
             // The longest side in 116-unit tile space grows 3.5% per tier above 1. Example: a
             // tier-3 stone is 116 × (0.70 + 0.07) = 89.3. The other side keeps the art's aspect
             // ratio.
-            float longest = 116f * (relative + 0.035f * (piece.Tier - 1));
+            float longest = BoardLayout.FrontCell * (relative + 0.035f * (piece.Tier - 1));
             image.rectTransform.sizeDelta = source * (longest / Mathf.Max(source.x, source.y));
         }
 
@@ -471,9 +471,9 @@ namespace TowerDevil
         private void DrawBoard(Piece[,] cells, Dictionary<RectTransform, Vector2> previous = null)
         {
             HashSet<Piece> live = new HashSet<Piece>();
-            for (int r = 0; r < 6; r++)
+            for (int r = 0; r < Run.Size; r++)
             {
-                for (int c = 0; c < 6; c++)
+                for (int c = 0; c < Run.Size; c++)
                 {
                     Piece piece = cells[r, c];
                     if (piece == null) { continue; }
@@ -494,7 +494,7 @@ namespace TowerDevil
                     RectTransform rt = image.rectTransform;
                     if (piece.Kind == Kind.Chest && !chestHints.ContainsKey(piece))
                     {
-                        const float cueSize = 116f * 0.86f;
+                        const float cueSize = BoardLayout.FrontCell * 0.86f;
                         // Created after SetPieceArt has sized the image, so the cue is centered on
                         // the art's final size.
                         BattleHalo glow = Box(rt, "Open chest cue", rt.rect.width / 2f, rt.rect.height / 2f, cueSize, cueSize)
@@ -512,7 +512,7 @@ namespace TowerDevil
                     Vector2 target = BoardLayout.Center(r, c) + Vector2.down * (BoardLayout.Depth(r) * 0.42f);
                     // Art is authored at a 116-unit tile; scaling by the row's size gives the
                     // board its depth.
-                    rt.localScale = Vector3.one * (BoardLayout.Size(r) / 116f);
+                    rt.localScale = Vector3.one * (BoardLayout.Size(r) / BoardLayout.FrontCell);
                     // Rows are visited top to bottom, so nearer rows draw over farther ones.
                     rt.SetAsLastSibling();
                     if (previous != null && !previous.ContainsKey(rt))
@@ -632,9 +632,9 @@ namespace TowerDevil
             Vector2 target = BoardLayout.Center(foe.Row, foe.Col);
             // Row 5.5 is the board's lower edge. Beyond it, the runway's full depth is covered
             // over 0.81 rows, so a foe at row 6.31 stands at the runway's far end.
-            if (foe.Row >= 5.5f)
+            if (foe.Row >= Foe.RunwayStart)
             {
-                target.y = -BoardLayout.Height - runwayDepth * (foe.Row - 5.5f) / 0.80999994f;
+                target.y = -BoardLayout.Height - runwayDepth * (foe.Row - Foe.RunwayStart) / (Foe.RunwayEnd - Foe.RunwayStart);
             }
             return target;
         }
@@ -803,23 +803,23 @@ namespace TowerDevil
 
                 // New pieces in a column start stacked above it, one board
                 // depth per new piece, and fall into place.
-                int[] stack = new int[6];
+                int[] stack = new int[Run.Size];
                 // Forge and swap frames skip the stack. Forged pieces grow in place, and a swap
                 // brings no new pieces.
                 if (!forge && !swap)
                 {
-                    for (int c = 0; c < 6; c++)
+                    for (int c = 0; c < Run.Size; c++)
                     {
-                        for (int r = 0; r < 6; r++)
+                        for (int r = 0; r < Run.Size; r++)
                         {
                             if (step.Cells[r, c] != null && !oldScale.ContainsKey(pieces[step.Cells[r, c]].rectTransform)) { stack[c]++; }
                         }
                     }
                 }
 
-                for (int r = 0; r < 6; r++)
+                for (int r = 0; r < Run.Size; r++)
                 {
-                    for (int c = 0; c < 6; c++)
+                    for (int c = 0; c < Run.Size; c++)
                     {
                         Piece piece = step.Cells[r, c];
                         if (piece == null) { continue; }
@@ -1023,7 +1023,7 @@ namespace TowerDevil
                 if ((!run.Enemies.Contains(foe) && view.deadAt < 0) || (view.deadAt >= 0 && motionTime > view.deadAt + 0.19f)) { Remove(view.root); gone.Add(foe); continue; }
 
                 // Monsters are placed at their feet and scaled with the row depth.
-                float tileScale = BoardLayout.Size(foe.Row) / 116f;
+                float tileScale = BoardLayout.Size(foe.Row) / BoardLayout.FrontCell;
                 view.root.anchoredPosition = Feet(foe);
                 view.root.localScale = Vector3.one * tileScale;
                 UpdateIceShell(view, foe);
@@ -1109,7 +1109,7 @@ namespace TowerDevil
             view.iceShell.transform.localScale = Vector3.one * Mathf.Lerp(0.83f, 1f, lifetime);
         }
 
-        private Vector2 HitPoint(Foe foe) { return Feet(foe) + Vector2.up * (foe.Boss ? 61 : 34) * (BoardLayout.Size(foe.Row) / 116f); }
+        private Vector2 HitPoint(Foe foe) { return Feet(foe) + Vector2.up * (foe.Boss ? 61 : 34) * (BoardLayout.Size(foe.Row) / BoardLayout.FrontCell); }
 
         private Vector2 Muzzle(int r, int c, Kind kind, Vector2 destination)
         {
@@ -1203,7 +1203,7 @@ namespace TowerDevil
             if (route != "Run") { return; }
             Vector2 from = Feet(foe);
             // The ram lands on the gate's metal, a fixed point of the courtyard painting.
-            Vector2 metalPoint = boardStage.InverseTransformPoint(courtyard.rectTransform.TransformPoint(courtyard.Point(0.500f, 0.235f)));
+            Vector2 metalPoint = boardStage.InverseTransformPoint(courtyard.rectTransform.TransformPoint(courtyard.Point(CourtyardBackdrop.SealU, CourtyardBackdrop.SealV)));
             Vector2 target = new Vector2(
                 Mathf.Lerp(from.x, metalPoint.x, 0.63f),
                 metalPoint.y - 20);
@@ -1351,7 +1351,7 @@ namespace TowerDevil
             float bodyH = footerY - scrollBottomGap - bodyTop;
             KeepText(modal, title, 154, titleY - 33, 442, 66, 40, TextAnchor.MiddleCenter);
             if (closable) { ArtButton(modal, "×", "close", 615, (int)titleY - 63, 65, 65, DismissSheet); }
-            RectTransform area = Box(modal, "Scroll area", 120, bodyTop, 510, bodyH);
+            RectTransform area = Box(modal, "Scroll area", 120, bodyTop, BodyW, bodyH);
             ScrollRect scroller = area.gameObject.AddComponent<ScrollRect>();
             scroller.horizontal = false; scroller.movementType = ScrollRect.MovementType.Clamped; scroller.scrollSensitivity = 34f;
             area.gameObject.AddComponent<RectMask2D>();
@@ -1359,13 +1359,13 @@ namespace TowerDevil
             // ScrollRect.
             Image catcher = area.gameObject.AddComponent<Image>();
             catcher.color = Color.clear; catcher.raycastTarget = true;
-            sheetBody = Box(area, "Contents", 0, 0, 510, bodyH);
+            sheetBody = Box(area, "Contents", 0, 0, BodyW, bodyH);
             scroller.viewport = area;
             scroller.content = sheetBody;
             bodyY = 6; contents();
             // Example: a 500-unit body with bodyY 520 makes 526 units of content, and scrolling
             // turns on. Short content still fills the viewport.
-            sheetBody.sizeDelta = new Vector2(510, Mathf.Max(bodyH, bodyY + 6));
+            sheetBody.sizeDelta = new Vector2(BodyW, Mathf.Max(bodyH, bodyY + 6));
             scroller.vertical = (bodyY + 6) > bodyH;
             Solid(modal, "Footer rule", 123, footerY - 12, 504, 1, Hex("765738"));
             InscribedButton(modal, footer, 184, footerY, 382, 100, footAction ?? DismissSheet, true, true, 28);
@@ -1542,9 +1542,9 @@ namespace TowerDevil
         private void GearSheet(int r, int c)
         {
             Piece piece = run.Board[r, c];
-            // The four tower kinds are taken to sit at enum values 5 to 8. k indexes the effect
-            // text, Rules.Damage and Rules.Cooldown in that same order.
-            int k = (int)piece.Kind - 5;
+            // The four tower kinds follow Cannon in Kind. k indexes the effect text, Rules.Damage
+            // and Rules.Cooldown in that same order.
+            int k = piece.Kind - Kind.Cannon;
             string[] effect = { "Fires along one side of this row. All targets on that side are hit.", "Fires up or down this lane, including the approach to the board.", "Targets the nearest demon in the surrounding 3 × 3 area.", "Slows every demon on its square by half for one second." };
             Sheet(piece.Kind.ToString().ToUpperInvariant(), delegate
             {
