@@ -665,11 +665,10 @@ namespace TowerDevil
             {
                 foreach (Transform child in shieldPips)
                 {
-                    Component component = child;
                     // Destroy takes effect only at the end of the frame. Deactivating first
                     // removes the old stones at once, before the new ones are laid out this frame.
-                    component.gameObject.SetActive(false);
-                    Destroy(component.gameObject);
+                    child.gameObject.SetActive(false);
+                    Destroy(child.gameObject);
                 }
                 gateFractures.SetDamage(run.Plates, run.MaxPlates);
                 // Stones are at most 35 wide and share 282 units. Example: 10 stones are 28.2
