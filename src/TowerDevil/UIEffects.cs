@@ -231,11 +231,11 @@ namespace TowerDevil
         {
             var point = Vector2.Lerp(e.from, e.to, t);
             if (e.shape != Shape.Arrow && e.shape != Shape.Fireball) return point;
-            // Arc height 4t(1-t) peaks at 1 mid-flight and is capped at 48 for arrows, Segments
-            // (24) for fireballs, or 18% of the distance: an arrow over 200 units rises 36. Bolts
-            // fly straight.
+            // Arc height 4t(1-t) peaks at 1 mid-flight and is capped at 48 for arrows, 24 for
+            // fireballs, or 18% of the distance: an arrow over 200 units rises 36. Bolts fly
+            // straight.
             point.y += 4f * t * (1f - t) *
-                Mathf.Min(e.shape == Shape.Arrow ? 48f : Segments,
+                Mathf.Min(e.shape == Shape.Arrow ? 48f : 24f,
                     Vector2.Distance(e.from, e.to) * .18f);
             return point;
         }
