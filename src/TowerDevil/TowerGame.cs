@@ -905,11 +905,11 @@ namespace TowerDevil
                 RawImage image = pieces[source];
                 RectTransform tile = image.rectTransform;
                 Vector2 start = BoardLayout.Center(from.y, from.x);
-                Vector2 sealedCenter = BoardLayout.Center(to.y, to.x);
-                moves.Add(new Move { tile = tile, from = tile.anchoredPosition, to = sealedCenter - Vector2.up * 6f,
+                Vector2 mergeCenter = BoardLayout.Center(to.y, to.x);
+                moves.Add(new Move { tile = tile, from = tile.anchoredPosition, to = mergeCenter - Vector2.up * 6f,
                     before = tile.localScale });
                 image.color = Color.Lerp(Color.white, MaterialGlow(source.Kind), 0.25f);
-                battleEffects.Gather(start, sealedCenter, MaterialGlow(source.Kind));
+                battleEffects.Gather(start, mergeCenter, MaterialGlow(source.Kind));
             }
             float since = motionTime;
             while (motionTime - since < 0.27f)
@@ -1124,11 +1124,11 @@ namespace TowerDevil
         {
             if (route != "Run") { return; }
             Vector2 destination = HitPoint(run.ShotEnd ?? foe), source = Muzzle(r, c, tower.Kind, destination);
-            RawImage uniqueTower;
-            if (pieces.TryGetValue(tower, out uniqueTower))
+            RawImage towerImage;
+            if (pieces.TryGetValue(tower, out towerImage))
             {
-                SetPieceArt(uniqueTower, tower, true);
-                StartCoroutine(Kick(uniqueTower.rectTransform, (destination - source).normalized, tower.Kind));
+                SetPieceArt(towerImage, tower, true);
+                StartCoroutine(Kick(towerImage.rectTransform, (destination - source).normalized, tower.Kind));
             }
             battleEffects.Shoot(tower.Kind, source, destination);
             // No new shot tone starts while the shared effects source is still sounding, so
@@ -1549,7 +1549,7 @@ namespace TowerDevil
             {
                 RawImage preview = Image(sheetBody, piece.Art, piece.Art, 184, 3, 142, 126);
                 // Copies the board tile's UV so a mirrored cannon previews with the same facing.
-                if (pieces.TryGetValue(piece, out RawImage material)) { preview.uvRect = material.uvRect; }
+                if (pieces.TryGetValue(piece, out RawImage boardTile)) { preview.uvRect = boardTile.uvRect; }
                 // Rows start below the 126-unit preview.
                 bodyY = 134;
                 Note(effect[k]);
@@ -1577,9 +1577,9 @@ namespace TowerDevil
                     // A fresh variable per iteration. A C# for-loop variable is shared by every
                     // closure made in the loop, so capturing i directly would give every button
                     // the value after the loop ends.
-                    int iCopy = i + 1, price = Rules.ChestPrice[i];
+                    int tier = i + 1, price = Rules.ChestPrice[i];
                     // Chests can be bought only while arranging and with enough coins.
-                    Product(iCopy, price, delegate { if (run.BuyChest(iCopy)) { CloseSheet(); PlayBoard(); Toast("CHEST PURCHASED"); } }, run.CanArrange && run.Available >= price);
+                    Product(tier, price, delegate { if (run.BuyChest(tier)) { CloseSheet(); PlayBoard(); Toast("CHEST PURCHASED"); } }, run.CanArrange && run.Available >= price);
                 }
                 bodyY += 16;
                 Choice(run.UsedTowerAd ? "TOWER CLAIMED" : "RANDOM TOWER  ·  WATCH AD", delegate
@@ -1870,9 +1870,9 @@ namespace TowerDevil
             KeepText(forge.transform, profile.shards.ToString(), 252, 51, 93, 38, 25, TextAnchor.MiddleLeft);
 
             KeepText(page, "BEST NIGHT  " + profile.bestNight, 255, 1072, 240, 44, 23, TextAnchor.MiddleCenter);
-            Button statistics = Hotspot(page, "RANK", 302, 1139, 146, 153, () => Rank(false));
-            statistics.targetGraphic = DrawPart(statistics.transform, "crown", 17, 4, 112, 108, true);
-            KeepText(statistics.transform, "RANK", 0, 113, 146, 36, 25, TextAnchor.MiddleCenter);
+            Button rankings = Hotspot(page, "RANK", 302, 1139, 146, 153, () => Rank(false));
+            rankings.targetGraphic = DrawPart(rankings.transform, "crown", 17, 4, 112, 108, true);
+            KeepText(rankings.transform, "RANK", 0, 113, 146, 36, 25, TextAnchor.MiddleCenter);
         }
 
         private void LobbyStat(Transform rail, int index, string art, string label, string value)
