@@ -152,7 +152,7 @@ namespace TowerDevil
         if (groups.Count == 0) break;
         var cleared = new System.Collections.Generic.HashSet<Vector2Int>();
         var upgrades = new System.Collections.Generic.Dictionary<Vector2Int, Piece>();
-        var targets = BoardChanged != null
+        var mergeTargets = BoardChanged != null
           ? new System.Collections.Generic.Dictionary<Vector2Int, Vector2Int>()
           : null;
         foreach (var group in groups)
@@ -174,9 +174,9 @@ namespace TowerDevil
             : source.Kind == Kind.Chest || source.Tower ? new Piece(source.Kind, source.Tier + 1)
             : new Piece(source.Kind + (Kind.Cannon - Kind.Stone), 1);
           upgrades[keep] = result;
-          if (targets != null)
+          if (mergeTargets != null)
             foreach (var cell in group)
-              if (cell == keep || !targets.ContainsKey(cell)) targets[cell] = keep;
+              if (cell == keep || !mergeTargets.ContainsKey(cell)) mergeTargets[cell] = keep;
 
           int extra = group.Count - 3;
           if (Phase != Phase.Rest) Moves += extra;
@@ -187,7 +187,7 @@ namespace TowerDevil
         }
         // Sent before cells are nulled, so the view still sees the pieces that are about to merge.
         if (BoardChanged != null)
-          BoardChanged(new BoardFrame(Board, "merge", new System.Collections.Generic.List<Vector2Int>(cleared), targets));
+          BoardChanged(new BoardFrame(Board, "merge", new System.Collections.Generic.List<Vector2Int>(cleared), mergeTargets));
         foreach (var cell in cleared) Board[cell.y, cell.x] = null;
         foreach (var cell in upgrades) Board[cell.Key.y, cell.Key.x] = cell.Value;
         Frame("forge");
