@@ -1,8 +1,6 @@
 using System;
 using AOT;
 using UnityEngine;
-#if UNITY_IOS && !UNITY_EDITOR
-#endif
 
 namespace TowerDevil
 {
